@@ -404,7 +404,7 @@ internal static class Patches
         return true;
     }
 
-    private static void Report(string what, int changed, int expected, bool atLeast = false)
+    internal static void Report(string what, int changed, int expected, bool atLeast = false)
     {
         // With atLeast the count is a minimum, otherwise it must match exactly; a mismatch only
         // logs a warning.
