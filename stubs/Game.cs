@@ -6,6 +6,7 @@
  */
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using FishNet;
 using FishNet.Managing.Transporting;
 using Steamworks;
@@ -176,6 +177,8 @@ public class RoundManager : MonoBehaviour
 
     private bool Shown(int id) => id != localPlayerId && ClientInstance.playerInstances.ContainsKey(id);
 
+    // called from a patched method, whose Harmony replacement would inline it past its own patch
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator InterfaceSetup()
     {
         PauseManager.Instance.onEndRoundScreen = true;
@@ -252,6 +255,7 @@ public class MatchPoitnsHUD : MonoBehaviour
         foreach (var team in points) UpdateVisuals(team.Key, team.Value, team.Key == localTeam, activeMaterials);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVisuals(int teamNumber, int points, bool isLocalTeam, Material[] materials)
     {
         pointsTexts[teamNumber].text = points.ToString();

@@ -18,7 +18,9 @@ namespace UnityEngine
         internal static readonly List<Object> Live = new List<Object>();
         private bool destroyed;
 
-        public string name { get; set; } = "";
+        private string objectName = "";
+
+        public virtual string name { get => objectName; set => objectName = value; }
 
         public Object() { Live.Add(this); }
 
@@ -150,6 +152,8 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        // a component goes by its object's name
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
