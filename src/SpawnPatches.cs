@@ -14,7 +14,7 @@ namespace BigLobby
     // the map's 4v4 and 1v1 spawn points are added to them.
     internal static class SpawnPatches
     {
-        private static readonly AccessTools.FieldRef<PlayerManager, SpawnPoint[]> Current =
+        internal static readonly AccessTools.FieldRef<PlayerManager, SpawnPoint[]> Current =
             AccessTools.FieldRefAccess<PlayerManager, SpawnPoint[]>("CurrentSpawnPoints");
         private static readonly AccessTools.FieldRef<PlayerManager, SpawnPoint[]> Small =
             AccessTools.FieldRefAccess<PlayerManager, SpawnPoint[]>("SpawnPoint1v1");

@@ -46,7 +46,7 @@ internal static class SwarmPatches
         try
         {
             // Index 9 on a map of 6 points uses point 3.
-            var points = Current(__instance);
+            var points = SpawnPatches.Current(__instance);
             if (points != null && points.Length > 0)
                 spawnIndex %= points.Length;
         }
@@ -93,8 +93,6 @@ internal static class SwarmPatches
         catch (System.Exception ex) { Plugin.Log.LogError("VictoryMenu.Start postfix: " + ex); }
     }
 
-    private static readonly AccessTools.FieldRef<PlayerManager, SpawnPoint[]> Current =
-        AccessTools.FieldRefAccess<PlayerManager, SpawnPoint[]>("CurrentSpawnPoints");
     private static readonly AccessTools.FieldRef<Spawner, float> RespawnTime =
         AccessTools.FieldRefAccess<Spawner, float>("respawnTime");
     private static readonly AccessTools.FieldRef<ItemSpawner, GameObject> Weapon =
