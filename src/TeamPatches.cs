@@ -3,8 +3,8 @@
  * Default2v2_Postfix places everyone else: with TeamCount 2 each player from id 4 up joins the
  * team with fewer players at that moment; with 3 or 4 every player, in id order, is dealt
  * round-robin over the teams. Team ids are written through the ScoreManager. A player added
- * after the split joins a smallest team, and a lobby list entry gets one colour per team, the
- * extra ones taken from CloneUtil.ExtraColors.
+ * after the split joins a smallest team, and a lobby list entry gets one colour per team, and
+ * at least up to its own player's team, the extra ones taken from CloneUtil.ExtraColors.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -78,7 +78,8 @@ internal static class TeamPatches
         try
         {
             var colors = TeamColors(__instance);
-            int teams = Plugin.TeamCountCfg.Value;
+            // Team ids come from the host, whose TeamCount may be higher than this side's.
+            int teams = System.Math.Max(Plugin.TeamCountCfg.Value, ScoreManager.Instance.GetTeamId(PlayerId(__instance)) + 1);
             if (colors == null || colors.Length >= teams)
                 return;
             // With the stock two colours, team 3 (id 2) gets ExtraColors[0] and team 4 the next.
@@ -92,4 +93,7 @@ internal static class TeamPatches
 
     private static readonly AccessTools.FieldRef<PlayerListItem, Color[]> TeamColors =
         AccessTools.FieldRefAccess<PlayerListItem, Color[]>("teamColors");
+
+    private static readonly AccessTools.FieldRef<PlayerListItem, int> PlayerId =
+        AccessTools.FieldRefAccess<PlayerListItem, int>("playerId");
 }

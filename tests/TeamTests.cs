@@ -50,18 +50,24 @@ public class TeamTests
     }
 
     [Fact]
-    public void AListEntryOfAThirdTeamPlayerShowsAnExtraColour()
+    public void AListEntryShowsTheHostsTeamEvenPastThisSidesTeamCount()
     {
         New();
-        Plugin.TeamCountCfg.Value = 3;
+        Plugin.TeamCountCfg.Value = 4;
         var scores = Make<ScoreManager>();
-        Players(0, 3);
+        Players(0, 4);
         scores.Default2v2();
-        var entry = Make<PlayerListItem>();
-        entry.playerName = Make<TMPro.TextMeshProUGUI>();
-        entry.playerId = 2;
-        entry.Start();
-        Assert.Equal(CloneUtil.ExtraColors[0], entry.playerName.color);
-        Assert.Equal(3, entry.teamColors.Length);
+        // a client keeps the default TeamCount of 2
+        Plugin.TeamCountCfg.Value = 2;
+        var stock = Make<PlayerListItem>().teamColors;
+        UnityEngine.Color[] expected = [stock[0], stock[1], CloneUtil.ExtraColors[0], CloneUtil.ExtraColors[1]];
+        for (int id = 0; id < 4; id++)
+        {
+            var entry = Make<PlayerListItem>();
+            entry.playerName = Make<TMPro.TextMeshProUGUI>();
+            entry.playerId = id;
+            entry.Start();
+            Assert.Equal(expected[id], entry.playerName.color);
+        }
     }
 }
