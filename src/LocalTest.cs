@@ -2,7 +2,7 @@
  * Replaces the networking transport with a FishNet Tugboat on localhost when the game is launched
  * with -biglobby-host or -biglobby-client, and otherwise leaves every patched method running as
  * before. The transport postfix installs the Tugboat first. The TransportManager prefixes then
- * send start, stop, shutdown and client-limit calls to it, and skip the manager's own iteration.
+ * send start, stop, shutdown and client-limit calls to it; the manager's iteration drives it.
  * Other patches keep the game on its Steam code path: connection addresses become Steam-style IDs,
  * lobby validation and the Steam check in OnStartClient pass, and the client joins and readies
  * itself from a coroutine. Host and Client are read once from the command line, so both stay fixed
@@ -144,11 +144,11 @@ internal static class LocalTest
     }
 
     /// <summary>
-    /// Whenever test mode is on, the manager's incoming and outgoing iteration are both skipped.
+    /// Whenever test mode is on, the Steam transport's client address is never set. The manager's
+    /// own iteration keeps running, and it iterates the Tugboat.
     /// </summary>
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(TransportManager), nameof(TransportManager.IterateIncoming))]
-    [HarmonyPatch(typeof(TransportManager), nameof(TransportManager.IterateOutgoing))]
+    [HarmonyPatch(typeof(FishySteamworks.FishySteamworks), nameof(FishySteamworks.FishySteamworks.SetClientAddress))]
     internal static bool FishySkip_Prefix() => !On;
 
     [HarmonyPrefix]
