@@ -130,7 +130,7 @@ namespace BigLobby
             // layer.
             Postfix(typeof(FishySteamworks.FishySteamworks), "StartServer", "StartServer_Postfix");
 
-            // per-player room (BigLobby.cs)
+            // per-player room (Patches.cs)
             Postfix(typeof(LobbyController), "Start", "LobbyControllerStart_Postfix");
             // A client can have at most one RunIntoLobby/MenuAnimation/DressAboubi in flight; the skin
             // preview sends one per value change. Without this, rapid changes stack them the engine marks
@@ -151,7 +151,7 @@ namespace BigLobby
             Apply(AccessTools.Method(typeof(PlayerManager), "SetActiveSpawnPoints"), "PlayerManager.SetActiveSpawnPoints",
                 postfix: new HarmonyMethod(typeof(SpawnPatches), nameof(SpawnPatches.SetActiveSpawnPoints_Postfix)));
 
-            // END-OF-ROUND SCREEN (RoundManager.cs)
+            // END-OF-ROUND SCREEN (RoundScreenPatches.cs, Patches.cs)
             Apply(AccessTools.Method(typeof(RoundManager), "Start"), "RoundManager.Start",
                 postfix: new HarmonyMethod(typeof(RoundScreenPatches), nameof(RoundScreenPatches.Start_Postfix)));
             // The "(rows)" label tells this postfix apart from the transpiler on the same method
@@ -180,7 +180,7 @@ namespace BigLobby
             Transpile(AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(RoundManager), "InterfaceSetup")),
                 "RoundManager.InterfaceSetup", "RoundScreen_Transpiler");
 
-            // MORE THAN 4 PLAYERS: compact points HUD in a column (HudPoints.cs)
+            // MORE THAN 4 PLAYERS: compact points HUD in a column (Patches.cs)
             Transpile(AccessTools.Method(typeof(MatchPoitnsHUD), "UpdateVisuals", new[] { typeof(int), typeof(Dictionary<int, int>) }),
                 "MatchPoitnsHUD.UpdateVisuals(outer)", "PointsHud_Transpiler");
             // UpdateVisuals is overloaded, and the parameter type arrays choose which one: the
@@ -220,7 +220,7 @@ namespace BigLobby
             Apply(AccessTools.Method(typeof(VictoryMenu), "Start"), "VictoryMenu.Start",
                 postfix: new HarmonyMethod(typeof(SwarmPatches), nameof(SwarmPatches.VictoryMenuStart_Postfix)));
 
-            // OPTIONAL: skip the victory/defeat screen loop between rounds (RoundManager.cs)
+            // OPTIONAL: skip the victory/defeat screen loop between rounds (RoundScreenPatches.cs)
             Apply(AccessTools.Method(typeof(RoundManager), "InterfaceSetup"), "RoundManager.InterfaceSetup(skip)",
                 prefix: new HarmonyMethod(typeof(RoundScreenPatches), nameof(RoundScreenPatches.InterfaceSetup_Prefix)));
 
