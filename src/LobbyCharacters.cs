@@ -130,14 +130,13 @@ namespace BigLobby
                 // Sorting by x makes homes[0] the leftmost seat and homes[3] the rightmost,
                 // whatever order the seats are in.
                 System.Array.Sort(homes, (p, q) => p.x.CompareTo(q.x));
-                const float depth = RowDepth;
                 Vector3 centre = (homes[0] + homes[3]) * 0.5f;
                 Vector3 step = (homes[3] - homes[0]) / 3f;
                 // In seat gaps from the centre, the stock seats span −1.5 to 1.5, so these put
                 // extras outside both ends, alternating left and right and moving further out for
                 // slots 2 and 3.
                 float[] order = { -4f, 3.8f, -5.1f, 4.8f };
-                Vector3 position = centre + step * order[slot] + Vector3.forward * depth * row;
+                Vector3 position = centre + step * order[slot] + Vector3.forward * RowDepth * row;
                 clone.transform.position = position;
                 clone.transform.rotation = source.transform.rotation;
 
