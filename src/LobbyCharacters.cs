@@ -107,7 +107,7 @@ namespace BigLobby
                 AboubiPreviewLobby[] arr = ctrl.previews;
                 // Array.Resize builds a new array, so it is assigned back. Resizing straight to
                 // Cap means later ids fit without another resize.
-                if (arr.Length <= id) { System.Array.Resize(ref arr, Plugin.Cap); ctrl.previews = arr; }
+                if (arr.Length <= id) { Array.Resize(ref arr, Plugin.Cap); ctrl.previews = arr; }
 
                 AboubiPreviewLobby source = arr[3];
                 GameObject clone = UnityEngine.Object.Instantiate(source.gameObject, source.transform.parent);
@@ -129,7 +129,7 @@ namespace BigLobby
                 Vector3[] homes = { HomeOf(arr[0]), HomeOf(arr[1]), HomeOf(arr[2]), HomeOf(arr[3]) };
                 // Sorting by x makes homes[0] the leftmost seat and homes[3] the rightmost,
                 // whatever order the seats are in.
-                System.Array.Sort(homes, (p, q) => p.x.CompareTo(q.x));
+                Array.Sort(homes, (p, q) => p.x.CompareTo(q.x));
                 Vector3 centre = (homes[0] + homes[3]) * 0.5f;
                 Vector3 step = (homes[3] - homes[0]) / 3f;
                 // In seat gaps from the centre, the stock seats span −1.5 to 1.5, so these put

@@ -143,11 +143,11 @@ internal static class Patches
 
             for (int j = i + 1; j < System.Math.Min(il.Count, i + 12); j++)
             {
-                if (il[j].opcode != System.Reflection.Emit.OpCodes.Ldc_I4_4)
+                if (il[j].opcode != OpCodes.Ldc_I4_4)
                     continue;
                 // A static getter call with no arguments pushes one int, just as ldc.i4.4 did, so
                 // the stack stays balanced.
-                il[j].opcode = System.Reflection.Emit.OpCodes.Call;
+                il[j].opcode = OpCodes.Call;
                 il[j].operand = CapGetter;
                 patched++;
                 break;
@@ -161,7 +161,7 @@ internal static class Patches
     /// <summary>
     /// Shared by every transpiler here as the replacement for a constant 4.
     /// </summary>
-    private static readonly System.Reflection.MethodInfo CapGetter =
+    private static readonly MethodInfo CapGetter =
         AccessTools.PropertyGetter(typeof(Plugin), nameof(Plugin.Cap));
 
     internal static void LobbyControllerStart_Postfix(LobbyController __instance)
