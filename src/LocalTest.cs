@@ -1,7 +1,7 @@
 /*
  * Replaces the networking transport with a FishNet Tugboat on localhost when the game is launched
  * with -biglobby-host or -biglobby-client, and otherwise leaves every patched method running as
- * before. The transport postfix installs the Tugboat first. The TransportManager prefixes then
+ * before. The transport prefix installs the Tugboat first. The FishySteamworks prefixes then
  * send start, stop, shutdown and client-limit calls to it; the manager's iteration drives it.
  * Other patches keep the game on its Steam code path: connection addresses become Steam-style IDs,
  * lobby validation and the Steam check in OnStartClient pass, and the client joins and readies
@@ -60,7 +60,7 @@ internal static class LocalTest
             : null;
 
     // add a Tugboat, repoint the manager at it, and switch FishySteamworks off.
-    [HarmonyPostfix]
+    [HarmonyPrefix]
     [HarmonyPatch(typeof(TransportManager), "InitializeOnce_Internal")]
     internal static void TransportInit_Prefix(TransportManager __instance)
     {
@@ -99,7 +99,7 @@ internal static class LocalTest
 
     // Transport now resolves to our Tugboat, so drive it directly.
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(TransportManager), nameof(TransportManager.StartConnection), [typeof(bool)])]
+    [HarmonyPatch(typeof(FishySteamworks.FishySteamworks), nameof(FishySteamworks.FishySteamworks.StartConnection), [typeof(bool)])]
     internal static bool FishyStart_Prefix(bool server, ref bool __result)
     {
         if (!On || Tug == null)
@@ -132,7 +132,7 @@ internal static class LocalTest
     }
 
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(TransportManager), nameof(TransportManager.SetMaximumClients))]
+    [HarmonyPatch(typeof(FishySteamworks.FishySteamworks), nameof(FishySteamworks.FishySteamworks.SetMaximumClients))]
     internal static bool FishyMaxClients_Prefix()
     {
         if (!On) return true;
@@ -152,7 +152,7 @@ internal static class LocalTest
     internal static bool FishySkip_Prefix() => !On;
 
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(TransportManager), nameof(TransportManager.Shutdown))]
+    [HarmonyPatch(typeof(FishySteamworks.FishySteamworks), nameof(FishySteamworks.FishySteamworks.Shutdown))]
     internal static bool FishyShutdown_Prefix()
     {
         // In test mode only the Tugboat is shut down, and any error is logged instead of thrown.
@@ -167,7 +167,7 @@ internal static class LocalTest
     }
 
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(TransportManager), nameof(TransportManager.StopConnection), [typeof(bool)])]
+    [HarmonyPatch(typeof(FishySteamworks.FishySteamworks), nameof(FishySteamworks.FishySteamworks.StopConnection), [typeof(bool)])]
     internal static bool FishyStop_Prefix(bool server, ref bool __result)
     {
         if (!On || Tug == null)
@@ -179,7 +179,7 @@ internal static class LocalTest
 
     // the host connection reports our own SteamID, every other connection a distinct fake one
     [HarmonyPostfix]
-    [HarmonyPatch(typeof(TransportManager), nameof(TransportManager.GetConnectionAddress))]
+    [HarmonyPatch(typeof(Tugboat), nameof(Tugboat.GetConnectionAddress))]
     internal static void GetConnectionAddress_Postfix(int connectionId, ref string __result)
     {
         if (!On)
@@ -209,7 +209,7 @@ internal static class LocalTest
     private static int hostConnection = -1;
 
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(ClientInstance), "ValidateInLobby")]
+    [HarmonyPatch(typeof(SteamLobby), "ValidateSteamIDisInLobby")]
     internal static bool ValidateInLobby_Prefix(ref bool __result)
     {
         if (!On)
@@ -231,7 +231,7 @@ internal static class LocalTest
 
     // keep every client instance on the Steam code path in local test mode
     [HarmonyPostfix]
-    [HarmonyPatch(typeof(ClientInstance), nameof(ClientInstance.Awake))]
+    [HarmonyPatch(typeof(ClientInstance), "Awake___UserLogic")]
     internal static void ClientInstanceAwake_Postfix(ClientInstance __instance)
     {
         if (On)
@@ -240,7 +240,7 @@ internal static class LocalTest
 
     // the first Unity equality check in OnStartClient is forced to pass in local test mode
     [HarmonyTranspiler]
-    [HarmonyPatch(typeof(SteamLobby), "OnStartClient", MethodType.Enumerator)]
+    [HarmonyPatch(typeof(ClientInstance), "OnStartClient")]
     internal static IEnumerable<CodeInstruction> OnStartClient_Transpiler(IEnumerable<CodeInstruction> ins)
     {
         // Unity's Object equality operator. The call stays in place, and its bool result is then
@@ -271,7 +271,7 @@ internal static class LocalTest
 
     // the AFK timer does not run on the local test client
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(SteamLobby), "AfkTimer", MethodType.Enumerator)]
+    [HarmonyPatch(typeof(SteamLobby), "AFKTimerThing")]
     internal static bool AfkTimer_Prefix() => !Client;
 
     // the local test client joins the host on its own once the lobby exists

@@ -48,12 +48,8 @@ namespace FishNet.Managing.Transporting
             }
         }
 
-        public bool StartConnection(bool server) => Transport.StartConnection(server);
-        public bool StopConnection(bool server) => Transport.StopConnection(server);
-        public void SetMaximumClients(int value) => Transport.SetMaximumClients(value);
         public void IterateIncoming(bool server) => Transport.IterateIncoming(server);
         public void IterateOutgoing(bool server) => Transport.IterateOutgoing(server);
-        public void Shutdown() => Transport.Shutdown();
         public string GetConnectionAddress(int id) => Transport.GetConnectionAddress(id);
     }
 }
