@@ -46,7 +46,7 @@ internal static class Patches
                 string label = digit >= 0
                     ? template.Substring(0, digit) + count + template.Substring(digit + 1)
                     : count + " Players";
-                dropdown.options.Add(new TMPro.TMP_Dropdown.OptionData(label));
+                dropdown.options.Add(new TMP_Dropdown.OptionData(label));
             }
 
             // Default to the new maximum.
@@ -117,7 +117,7 @@ internal static class Patches
 
             // The host takes one place: maxPlayers 6 gives 5 clients, and maxPlayers 20 with Cap 8
             // is clamped to 8, giving 7.
-            int clients = UnityEngine.Mathf.Clamp(SteamLobby.Instance.maxPlayers, 2, Plugin.Cap) - 1;
+            int clients = Mathf.Clamp(SteamLobby.Instance.maxPlayers, 2, Plugin.Cap) - 1;
             __instance.SetMaximumClients(clients);
             Plugin.Log.LogInfo($"Server started: room for {clients} joining players (lobby size {clients + 1})");
         }
