@@ -273,8 +273,8 @@ internal static class Patches
         var names = AccessTools.Field(typeof(RoundManager), nameof(RoundManager.enemyName));
         var scores = AccessTools.Field(typeof(RoundManager), nameof(RoundManager.enemyScore));
         var plusOne = AccessTools.Field(typeof(RoundManager), nameof(RoundManager.enemyPlusOne));
-        var text = AccessTools.Method(typeof(Patches), nameof(SafeText));
-        var onPlane = AccessTools.Method(typeof(Patches), nameof(SafeObject));
+        var safeText = AccessTools.Method(typeof(Patches), nameof(SafeText));
+        var safeObject = AccessTools.Method(typeof(Patches), nameof(SafeObject));
         int patched = 0;
         MethodInfo? replacement = null;
 
@@ -286,13 +286,13 @@ internal static class Patches
         {
             if (ins.LoadsField(names) || ins.LoadsField(scores))
             {
-                replacement = text;
+                replacement = safeText;
                 continue;
             }
 
             if (ins.LoadsField(plusOne))
             {
-                replacement = onPlane;
+                replacement = safeObject;
                 continue;
             }
 
