@@ -161,7 +161,7 @@ internal static class Patches
     /// <summary>
     /// Shared by every transpiler here as the replacement for a constant 4.
     /// </summary>
-    private static readonly MethodInfo CapGetter =
+    internal static readonly MethodInfo CapGetter =
         AccessTools.PropertyGetter(typeof(Plugin), nameof(Plugin.Cap));
 
     internal static void LobbyControllerStart_Postfix(LobbyController __instance)

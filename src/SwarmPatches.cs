@@ -22,14 +22,13 @@ internal static class SwarmPatches
     internal static IEnumerable<CodeInstruction> OpenSlotUpdate_Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         var il = instructions.ToList();
-        var cap = AccessTools.PropertyGetter(typeof(Plugin), nameof(Plugin.Cap));
         int patched = 0;
         foreach (var ins in il)
         {
             if (ins.opcode != OpCodes.Ldc_I4_4)
                 continue;
             ins.opcode = OpCodes.Call;
-            ins.operand = cap;
+            ins.operand = Patches.CapGetter;
             patched++;
         }
         Patches.Report("open slots", patched, 1);
